@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace RC51Config
 {
@@ -320,6 +321,15 @@ namespace RC51Config
             {
                 return mtcp;
             }
+            byte[] pdu = inbuff.Skip(6).ToArray();
+            if (opmode == MODBUS_OP_MODE.MASTER)
+            {
+                GetPDUMaster(ref mtcp.pdu, ref pdu);
+            }
+            else
+            {
+                GetPDUSlave(ref mtcp.pdu, ref pdu);
+            }
             return mtcp;
         }
         public byte[] packModbusTCP(MODBUS_TCP_FRAME mtcp)
@@ -331,7 +341,7 @@ namespace RC51Config
             }
             if (mtcp.pdu.function > 0x80)
             {
-                node = new byte[5];
+                node = new byte[3];
                 node[0] = (byte)mtcp.pdu.slaveID;
                 node[1] = (byte)mtcp.pdu.function;
                 node[2] = (byte)mtcp.pdu.exceptionCode;
@@ -347,7 +357,7 @@ namespace RC51Config
                     return null;
                 }
 
-                node = new byte[7 + mtcp.pdu.nBytes + 2];
+                node = new byte[7 + mtcp.pdu.nBytes];
                 int i = 0;
                 node[i++] = (byte)mtcp.pdu.slaveID;
                 node[i++] = (byte)mtcp.pdu.function;
@@ -364,7 +374,9 @@ namespace RC51Config
                     cnt++;
                 }
             }
-            return node;
+            mtcp.length = node.Length;
+            byte[] head = { (byte)(mtcp.transID >> 8), (byte)(mtcp.transID & 0xFF), (byte)(mtcp.protocolID >> 8), (byte)(mtcp.protocolID & 0xFF), (byte)(mtcp.length >> 8), (byte)(mtcp.length & 0xFF) };
+            return head.Concat(node).ToArray();
         }
         //  >>>> implements modbus end <<<<      no need to change byte ordering    end
     }

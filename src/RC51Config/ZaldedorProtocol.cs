@@ -66,7 +66,12 @@ namespace RC51Config
         }
         public string GetCheckSum(string instr)
         {
-            return checkSum(instr).ToString("X2");
+            if (instr.Length % 2 != 0)
+                return "FF";
+            byte[] src = new byte[instr.Length / 2];
+            for (int i = 0; i < src.Length; i++)
+                src[i] = (byte)(_ASCII_HEX(instr[i * 2]) << 4 | _ASCII_HEX(instr[i * 2 + 1]));
+            return checkSum(src, src.Length).ToString("X2");
         }
         public bool TestCheckSum(string inDat)
         {
@@ -109,7 +114,7 @@ namespace RC51Config
                 {
                     chk = 0xFF;
                 }
-                data += chk.ToString("X2") + "\r";
+                data += chk.ToString("X2");
             }
             string str = func + '>' + data + "\r";
             return str;
