@@ -44,6 +44,8 @@ namespace RC51Config
                 mp.checkModbusASCII(MODBUS_OP_MODE.MASTER, Encoding.ASCII.GetBytes(":010300000001FA\r\n")).err);
             Assert.Equal(MODBUS_EXCEPTION.FRAME_ERROR,
                 mp.checkModbusASCII(MODBUS_OP_MODE.MASTER, Encoding.ASCII.GetBytes("0010300000001FB\r\n")).err);
+            Assert.Equal(MODBUS_EXCEPTION.FRAME_ERROR, mp.checkModbusASCII(MODBUS_OP_MODE.MASTER, new byte[0]).err);
+            Assert.Equal(MODBUS_EXCEPTION.FRAME_ERROR, mp.checkModbusASCII(MODBUS_OP_MODE.MASTER, new byte[] { (byte)':' }).err);
         }
 
         [Fact]
@@ -61,6 +63,7 @@ namespace RC51Config
 
             frame[5] = 8;
             Assert.Equal(MODBUS_EXCEPTION.UNKNOW_ERROR, mp.checkModbusTCP(MODBUS_OP_MODE.SLAVE, frame).pdu.err);
+            Assert.Equal(MODBUS_EXCEPTION.UNKNOW_ERROR, mp.checkModbusTCP(MODBUS_OP_MODE.SLAVE, new byte[] { 0, 7, 0, 0, 0 }).pdu.err);
         }
     }
 }

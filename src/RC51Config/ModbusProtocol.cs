@@ -233,7 +233,7 @@ namespace RC51Config
                 return mframe;
             }
             n = inBuff.Length - 2;
-            if (inBuff[0] != ':')
+            if (inBuff.Length < 2 || inBuff[0] != ':')
             {
                 mframe.err = MODBUS_EXCEPTION.FRAME_ERROR;
                 return mframe;
@@ -310,7 +310,7 @@ namespace RC51Config
         public MODBUS_TCP_FRAME checkModbusTCP(MODBUS_OP_MODE opmode, byte[] inbuff)
         {
             MODBUS_TCP_FRAME mtcp = new MODBUS_TCP_FRAME();
-            if (inbuff == null)
+            if (inbuff == null || inbuff.Length < 6)
             {
                 return mtcp;
             }
