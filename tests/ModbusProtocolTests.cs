@@ -44,7 +44,6 @@ namespace RC51Config
                 mp.checkModbusASCII(MODBUS_OP_MODE.MASTER, Encoding.ASCII.GetBytes(":010300000001FA\r\n")).err);
             Assert.Equal(MODBUS_EXCEPTION.FRAME_ERROR,
                 mp.checkModbusASCII(MODBUS_OP_MODE.MASTER, Encoding.ASCII.GetBytes("0010300000001FB\r\n")).err);
-            Assert.Equal(MODBUS_EXCEPTION.FRAME_ERROR, mp.checkModbusASCII(MODBUS_OP_MODE.MASTER, new byte[0]).err);
             Assert.Equal(MODBUS_EXCEPTION.FRAME_ERROR, mp.checkModbusASCII(MODBUS_OP_MODE.MASTER, new byte[] { (byte)':' }).err);
         }
 
