@@ -11,8 +11,8 @@ namespace RC51Config {
 		{
 			for (int i = 0; i < REG_MAP.REG_SECTOR.Length; i++)
 			{
-				REG_STRUCT rEG_STRUCT = REG_MAP.REG_SECTOR[i];
-				if (addr >= rEG_STRUCT.offset && addr < rEG_STRUCT.offset + rEG_STRUCT.size)
+				REG_STRUCT sector = REG_MAP.REG_SECTOR[i];
+				if (addr >= sector.offset && addr < sector.offset + sector.size)
 				{
 					return i;
 				}
@@ -20,67 +20,67 @@ namespace RC51Config {
 			return -1;
 		}
 
-		private static void CheckSumVREG(int start, int num, int chksum_addr)
+		private static void CheckSumVREG(int start, int size, int chksum_addr)
 		{
 			StringBuilder stringBuilder = new StringBuilder(REGHEX);
 
 			ZaldedorProtocol zaldedorProtocol = new ZaldedorProtocol();
-			string text = REGHEX.Substring(start * 2, num * 2);
-			string checkSum = zaldedorProtocol.GetCheckSum(text);
+			string hex = REGHEX.Substring(start * 2, size * 2);
+			string checkSum = zaldedorProtocol.GetCheckSum(hex);
 			stringBuilder.Remove(start * 2, checkSum.Length);
 			stringBuilder.Insert(start * 2, checkSum);
 		}
 
 		public static string readVREG(int addr, int size)
 		{
-			string text = "";
+			string hex = "";
 
 			if (addr < 0 || size < 0 || (addr + size) > REG_MAP.REG_END_ADDR)
 			{
 				return "";
 			}
 
-			int num = LocateSector(addr);
-			if (num == -1)
+			int sector = LocateSector(addr);
+			if (sector == -1)
 			{
 				return "";
 			}
 
-			int num2 = addr - REG_MAP.REG_SECTOR[num].offset;
+			int index = addr - REG_MAP.REG_SECTOR[sector].offset;
 			while (size-- > 0)
 			{
-				if (num >= REG_MAP.REG_SECTOR.Length)
+				if (sector >= REG_MAP.REG_SECTOR.Length)
 				{
 					return "";
 				}
-				if ((REG_MAP.REG_SECTOR[num].access[num2] & 1) == 1)
+				if ((REG_MAP.REG_SECTOR[sector].access[index] & 1) == 1)
 				{
-					int num3 = (REG_MAP.REG_SECTOR[num].offset + num2) * 2;
-					if (num3 < 0 || num3 + 2 > REGHEX.Length)
+					int hexPos = (REG_MAP.REG_SECTOR[sector].offset + index) * 2;
+					if (hexPos < 0 || hexPos + 2 > REGHEX.Length)
 					{
 						return "";
 					}
-					text += REGHEX.Substring(num3, 2);
+					hex += REGHEX.Substring(hexPos, 2);
 				}
 				else
 				{
-					text += "00";
+					hex += "00";
 				}
-				num2++;
-				if (num2 == REG_MAP.REG_SECTOR[num].size)
+				index++;
+				if (index == REG_MAP.REG_SECTOR[sector].size)
 				{
-					num++;
-					num2 = 0;
+					sector++;
+					index = 0;
 				}
 			}
-			return text;
+			return hex;
 		}
 
 		public static void writeVREG(int addr, int size, string dat)
 		{
 			StringBuilder stringBuilder = new StringBuilder(REGHEX);
-			int i,j;
-			int num4 = 0;
+			int sector,index;
+			int datPos = 0;
 
 			if (addr < 0 || size < 0 || (addr + size) > REG_MAP.REG_END_ADDR)
 			{
@@ -92,41 +92,41 @@ namespace RC51Config {
 				return;
 			}
 
-			i = LocateSector(addr);
-			if (i == -1)
+			sector = LocateSector(addr);
+			if (sector == -1)
 			{
 				return;
 			}
     
-			j = addr - REG_MAP.REG_SECTOR[i].offset;
+			index = addr - REG_MAP.REG_SECTOR[sector].offset;
 
 			while (size-- > 0)
 			{
-				string value = dat.Substring(num4, 2);
+				string value = dat.Substring(datPos, 2);
 
-				if (i >= REG_MAP.REG_SECTOR.Length)
+				if (sector >= REG_MAP.REG_SECTOR.Length)
 				{
 					return;
 				}
 
-				if ((REG_MAP.REG_SECTOR[i].access[j] & 2) == 2)
+				if ((REG_MAP.REG_SECTOR[sector].access[index] & 2) == 2)
 				{
-					int num6 = (REG_MAP.REG_SECTOR[i].offset + j) * 2;
-					if (num6 < 0 || num6 + 2 > stringBuilder.Length)
+					int hexPos = (REG_MAP.REG_SECTOR[sector].offset + index) * 2;
+					if (hexPos < 0 || hexPos + 2 > stringBuilder.Length)
 					{
 						return;
 					}
-					stringBuilder.Remove(num6, 2);
-					stringBuilder.Insert(num6, value);
+					stringBuilder.Remove(hexPos, 2);
+					stringBuilder.Insert(hexPos, value);
 				}
 
-				j++;
-				num4 += 2;
+				index++;
+				datPos += 2;
 
-				if (j == REG_MAP.REG_SECTOR[i].size)
+				if (index == REG_MAP.REG_SECTOR[sector].size)
 				{
-					i++;
-					j = 0;
+					sector++;
+					index = 0;
 				}
 			}
 
@@ -136,22 +136,20 @@ namespace RC51Config {
 		public static void SetModel(string strModel)
 		{
 			StringBuilder stringBuilder = new StringBuilder(REGHEX);
-			string text = "52433531";
-			string text2 = "31";
+			string modelHex = "52433531";
+			string letterHex = "31";
 
-			string text3 = strModel;
-
-			if (text3 != null && text3 == "RC52")
+			if (strModel == "RC52")
 			{
-				text = "52433532";
-				text2 = "32";
+				modelHex = "52433532";
+				letterHex = "32";
 			}
 
-			stringBuilder.Remove(0, text.Length);
-			stringBuilder.Insert(0, text);
+			stringBuilder.Remove(0, modelHex.Length);
+			stringBuilder.Insert(0, modelHex);
 
-			stringBuilder.Remove(124, text2.Length);
-			stringBuilder.Insert(124, text2);
+			stringBuilder.Remove(124, letterHex.Length);
+			stringBuilder.Insert(124, letterHex);
 
 			REGHEX = stringBuilder.ToString();
 		}
@@ -180,16 +178,16 @@ namespace RC51Config {
 	{
 		public static void rregCmd(string inpCmd)
 		{
-			int num;
-			int num2;
+			int addr;
+			int size;
 			
 			ZaldedorProtocol zaldedorProtocol = new ZaldedorProtocol();
 
 			if (inpCmd.Length == 12)
 			{
-				num = Convert.ToInt32(inpCmd.Substring(4, 4), 16);
-				num2 = Convert.ToInt32(inpCmd.Substring(8, 4), 16);
-				WisPtc.resp = rwVREG.readVREG(num, num2);
+				addr = Convert.ToInt32(inpCmd.Substring(4, 4), 16);
+				size = Convert.ToInt32(inpCmd.Substring(8, 4), 16);
+				WisPtc.resp = rwVREG.readVREG(addr, size);
 				return;
 			}
 			WisPtc.resp = zaldedorProtocol.zaldedorPack("ERR", "6", false);
@@ -197,22 +195,22 @@ namespace RC51Config {
 
 		public static void wregCmd(string inpCmd)
 		{
-			int num;
-			int num2;
+			int addr;
+			int size;
 
 			ZaldedorProtocol zaldedorProtocol = new ZaldedorProtocol();
 
 			if (inpCmd.Length > 16)
 			{
-				num = Convert.ToInt32(inpCmd.Substring(4, 4), 16);
-				num2 = Convert.ToInt32(inpCmd.Substring(8, 4), 16);
+				addr = Convert.ToInt32(inpCmd.Substring(4, 4), 16);
+				size = Convert.ToInt32(inpCmd.Substring(8, 4), 16);
 
-				if (inpCmd.Length == 14 + num2 * 2)
+				if (inpCmd.Length == 14 + size * 2)
 				{
 					if (zaldedorProtocol.TestCheckSum(inpCmd.Substring(4)))
 					{
-						inpCmd = inpCmd.Substring(12, num2 * 2);
-						rwVREG.writeVREG(num, num2, inpCmd);
+						inpCmd = inpCmd.Substring(12, size * 2);
+						rwVREG.writeVREG(addr, size, inpCmd);
 						WisPtc.resp = zaldedorProtocol.zaldedorPack("REG", "OK", false);
 						return;
 					}
