@@ -218,7 +218,7 @@ namespace RC51Config
         }
         private byte _ASCII_HEX(int ascii)
         {
-            if (ascii > (byte)'@')
+            if (ascii > '@')
                 return (byte)(ascii - 0x37);
             else
                 return (byte)(ascii - 0x30);
@@ -317,7 +317,7 @@ namespace RC51Config
             mtcp.transID = inbuff[0] * 256 + inbuff[1];
             mtcp.protocolID = inbuff[2] * 256 + inbuff[3];
             mtcp.length = inbuff[4] * 256 + inbuff[5];
-            if ((inbuff.Length - 6) != (int)mtcp.length)
+            if ((inbuff.Length - 6) != mtcp.length)
             {
                 return mtcp;
             }

@@ -16,7 +16,7 @@ namespace RC51Config
         }
         private byte _ASCII_HEX(int ascii)
         {
-            if (ascii > (byte)'@')
+            if (ascii > '@')
                 return (byte)(ascii - 0x37);
             else
                 return (byte)(ascii - 0x30);
@@ -40,7 +40,6 @@ namespace RC51Config
         {
             int i;
             int chk = 0;
-            byte data;
             byte[] src;
 
             if (strIn.Length % 2 == 0)
